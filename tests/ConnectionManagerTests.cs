@@ -25,7 +25,7 @@ namespace ConnectionManagerTests
         private readonly string _Folder = TestUtil.NewFolder();
         private readonly List<ServiceStateInfo> _States = new List<ServiceStateInfo>();
         private Process _Modem;
-        private ConnectionManager _Manager;
+        private ConnectionManagerCore.ConnectionManager _Manager;
 
         public string ModemPath => Path.Combine(_Folder, "modem");
         public string ModemLog => Path.Combine(_Folder, "modem.log");
@@ -54,7 +54,7 @@ namespace ConnectionManagerTests
         {
             if (modemOptions != null)
                 _Modem = StartModem(ModemPath, ModemLog, modemOptions);
-            _Manager = new ConnectionManager();
+            _Manager = new ConnectionManagerCore.ConnectionManager();
             _Manager.Cfg.AppDataFolder = Path.Combine(_Folder, "data");
             _Manager.Cfg.CfgFile = Path.Combine(_Folder, "data", "service.cfg");
             _Manager.Cfg.LogFile = Path.Combine(_Folder, "data", "log.txt");
