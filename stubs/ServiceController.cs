@@ -9,11 +9,13 @@ namespace System.ServiceProcess
     /// the program when it is not built on Windows. The installed services are the lines
     /// "Service Name=Program.exe" of services.txt beside the program. Start runs the program with
     /// mono-service and a lock file; the service is Running while the lock file names a live
-    /// process; Stop sends that process SIGTERM.
+    /// process that handles SIGTERM; Stop sends that process SIGTERM.
     /// </summary>
     public class ServiceController
     {
         private static readonly string _Folder = Path.GetDirectoryName(typeof(ServiceController).Assembly.Location);
+
+        private const ulong SIGTERM_MASK = 1 << (15 - 1);
 
         private readonly string _Program;
 
@@ -41,24 +43,29 @@ namespace System.ServiceProcess
 
         private string LockFile => Path.Combine(Path.GetTempPath(), _Program + ".lock");
 
-        private int ProcessId
-        {
-            get
-            {
-                try
-                {
-                    return Process.GetProcessById(int.Parse(File.ReadAllText(LockFile).Trim())).Id;
-                }
-                catch (Exception)
-                {
-                    return 0;
-                }
-            }
-        }
+        private string _ProcessId;
 
+        /// <summary>
+        /// Running once the process named by the lock file catches SIGTERM, which mono-service sets
+        /// up after OnStart; StartPending before that; Stopped when the lock file is gone or its
+        /// process has ended.
+        /// </summary>
         public void Refresh()
         {
-            Status = (ProcessId != 0) ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+            Status = ServiceControllerStatus.Stopped;
+            try
+            {
+                _ProcessId = File.ReadAllText(LockFile).Trim();
+                string[] status = File.ReadAllLines("/proc/" + _ProcessId + "/status");
+                if (!status.Any(l => l.StartsWith("State:") && l.Contains("Z")))
+                {
+                    ulong caught = Convert.ToUInt64(status.First(l => l.StartsWith("SigCgt:")).Substring(7).Trim(), 16);
+                    Status = ((caught & SIGTERM_MASK) != 0) ? ServiceControllerStatus.Running : ServiceControllerStatus.StartPending;
+                }
+            }
+            catch (IOException)
+            {
+            }
         }
 
         public void Start()
@@ -71,9 +78,10 @@ namespace System.ServiceProcess
 
         public void Stop()
         {
-            int id = ProcessId;
-            if (id != 0)
-                Process.Start("kill", id.ToString()).WaitForExit();
+            Refresh();
+            if (Status != ServiceControllerStatus.Running)
+                throw new InvalidOperationException(string.Format("Cannot stop {0} service on this computer.", ServiceName));
+            Process.Start("kill", _ProcessId).WaitForExit();
         }
     }
 }
