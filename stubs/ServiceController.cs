@@ -57,7 +57,7 @@ namespace System.ServiceProcess
             {
                 _ProcessId = File.ReadAllText(LockFile).Trim();
                 string[] status = File.ReadAllLines("/proc/" + _ProcessId + "/status");
-                if (!status.Any(l => l.StartsWith("State:") && l.Contains("Z")))
+                if (!status.Any(l => l.StartsWith("State:\tZ")))
                 {
                     ulong caught = Convert.ToUInt64(status.First(l => l.StartsWith("SigCgt:")).Substring(7).Trim(), 16);
                     Status = ((caught & SIGTERM_MASK) != 0) ? ServiceControllerStatus.Running : ServiceControllerStatus.StartPending;

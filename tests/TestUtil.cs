@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -36,17 +36,15 @@ namespace ConnectionManagerTests
             return true;
         }
 
-        public static T Find<T>(Control parent, string name) where T : Control
+        /// <summary>
+        /// The form's control field of that name, as its InitializeComponent set it.
+        /// </summary>
+        public static T Find<T>(Control form, string name) where T : Control
         {
-            foreach (Control child in parent.Controls)
-            {
-                if (child.Name == name)
-                    return (T)child;
-                Control found = child.HasChildren ? Find<T>(child, name) : null;
-                if (found != null)
-                    return (T)found;
-            }
-            return null;
+            Type type = form.GetType();
+            while (type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance) == null)
+                type = type.BaseType;
+            return (T)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
 
         /// <summary>
