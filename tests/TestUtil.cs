@@ -41,10 +41,10 @@ namespace ConnectionManagerTests
         /// </summary>
         public static T Find<T>(Control form, string name) where T : Control
         {
-            Type type = form.GetType();
-            while (type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance) == null)
-                type = type.BaseType;
-            return (T)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            FieldInfo field = null;
+            for (Type type = form.GetType(); field == null; type = type.BaseType)
+                field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+            return (T)field.GetValue(form);
         }
 
         /// <summary>
