@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Ports;
+using System.Linq;
 using System.Threading;
 using ConnectionManagerCore;
 using ConnectionManagerCore.ServiceState;
@@ -24,15 +25,16 @@ namespace ConnectionManagerTests
             saved.Baudrate = 9600;
             saved.StopBits = StopBits.Two;
             saved.Parity = Parity.Even;
-            saved.APN = "apn.test";
+            saved.APN = "apn=test";
+            saved.Password = "pass=word=";
             saved.AutoConnect = false;
             saved.UseAutoApn = false;
             saved.Save();
 
             Config loaded = NewConfig(folder);
             loaded.Load();
-            Assert.Equal(("COM9", 9600, StopBits.Two, Parity.Even, "apn.test", false, false),
-                (loaded.PortAlias, loaded.Baudrate, loaded.StopBits, loaded.Parity, loaded.APN, loaded.AutoConnect, loaded.UseAutoApn));
+            Assert.Equal(("COM9", 9600, StopBits.Two, Parity.Even, "apn=test", "pass=word=", false, false),
+                (loaded.PortAlias, loaded.Baudrate, loaded.StopBits, loaded.Parity, loaded.APN, loaded.Password, loaded.AutoConnect, loaded.UseAutoApn));
             Assert.Equal("IMC Network (ncm2)", loaded.NetworkAdapter);
 
             File.WriteAllText(saved.CfgFile, "AdapterFeature=ncm2\n");
@@ -57,6 +59,13 @@ namespace ConnectionManagerTests
             Assert.Equal(ConnectionState.Started, parsed.ConnectionState);
             Assert.Equal(SimStatus.PinRequired, parsed.SimStatus);
             Assert.Equal("text", parsed.Message);
+
+            // Version 1 is the same record without the IMEI pair.
+            var fields = record.Split('~').ToList();
+            fields[1] = "1";
+            fields.RemoveRange(21, 2);
+            parsed = ServiceStateInfo.Parse(string.Join("~", fields));
+            Assert.Equal(("10.0.0.1", ConnectionState.Started, "", "text"), (parsed.IPAddress, parsed.ConnectionState, parsed.IMEI, parsed.Message));
         }
 
         [Fact]

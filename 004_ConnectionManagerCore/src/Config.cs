@@ -137,8 +137,8 @@ namespace ConnectionManagerCore
                     // Blank and whitespace-only lines are skipped.
                     if (line.Length > 0)
                     {
-                        // Only the text between the first and second '=' is taken as the value.
-                        var obj = line.Split('=');
+                        // Everything after the first '=' is the value, so a value may hold '='.
+                        var obj = line.Split(new[] { '=' }, 2);
                         // Keys are matched exactly and case-sensitively against the names Save
                         // writes; unknown keys are ignored, and keys absent from the file keep
                         // their current values.

@@ -385,12 +385,12 @@ namespace ConnectionManagerCore.ServiceState
             if (version < 1 || version > Version)
                 throw new FormatException("Unsupported version.");
 
-            // Version 2 needs exactly 24 fields, the count ToString writes. The indexes below
-            // assume that layout.
+            // Version 2 needs exactly 24 fields, the count ToString writes. Version 1 has 22: the
+            // same layout without the IMEI pair, so its IMEI keeps the default.
             if (version == 1 && fields.Length != 22)
                 throw new FormatException("Too few fields in input string for Version 1.");
             else if (version == 2 && fields.Length != 24)
-                throw new FormatException("Too few fields in input string for Version 1.");
+                throw new FormatException("Too few fields in input string for Version 2.");
 
             result._ServiceStartTime = new DateTime(long.Parse(fields[2]));
             result._CsqRaw = int.Parse(fields[3]);
@@ -411,9 +411,12 @@ namespace ConnectionManagerCore.ServiceState
             result._ModemPortStateUpdateTime = DateTime.Parse(fields[18]);
             result._ModemState = (ModemState)Enum.Parse(typeof(ModemState), fields[19]);
             result._ModemStateUpdateTime = DateTime.Parse(fields[20]);
-            result._IMEI = fields[21];
-            result._IMEIUpdateTime = DateTime.Parse(fields[22]);
-            result.Message = fields[23];
+            if (version == 2)
+            {
+                result._IMEI = fields[21];
+                result._IMEIUpdateTime = DateTime.Parse(fields[22]);
+            }
+            result.Message = fields[fields.Length - 1];
 
             return result;
         }
