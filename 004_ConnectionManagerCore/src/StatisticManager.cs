@@ -102,12 +102,12 @@ namespace ConnectionManagerCore
                             UpdateStatisticFiles(interfaceStats);
                         }
                     }
-
-                    Thread.Sleep(1000);
                 }
                 catch
                 {
                 }
+
+                Thread.Sleep(1000);
             }
         }
 
@@ -121,11 +121,12 @@ namespace ConnectionManagerCore
             Int64 bytesReceived = stats.BytesReceived - _StatisticRecord.BytesReceived;
             Int64 bytesSent = stats.BytesSent - _StatisticRecord.BytesSent;
 
-            // A counter lower than the baseline means it restarted. Nothing is written and the
-            // baseline is kept, so writing resumes only once the counters pass the old values
-            // again.
-            if (bytesReceived < 0 || bytesSent < 0)
-                return;
+            // A counter lower than the baseline means it restarted, so its whole value is the
+            // growth since then.
+            if (bytesReceived < 0)
+                bytesReceived = stats.BytesReceived;
+            if (bytesSent < 0)
+                bytesSent = stats.BytesSent;
 
             System.Data.SQLite.SQLiteConnection sqlite = null;
 
@@ -134,8 +135,7 @@ namespace ConnectionManagerCore
             try
             {
                 bool tableCreated = false;
-                // The table is created only together with the file. A file that exists without the
-                // table makes every insert fail and be logged.
+                // The table is also created in a file that exists without it.
                 if (false == System.IO.File.Exists(dbFile))
                 {
                     _ConnManager.PostLogMessage("Service: Create Statistic Database", true);
@@ -154,11 +154,11 @@ namespace ConnectionManagerCore
                 if (tableCreated)
                 {
                     _ConnManager.PostLogMessage("Service: Create Statistic Table", true);
-                    var cmd2 = new System.Data.SQLite.SQLiteCommand("CREATE TABLE Statistic (Id INTEGER PRIMARY KEY ASC, DateRecord REAL, BytesReceived INT, BytesSent INT)", sqlite);
-                    cmd2.ExecuteNonQuery();
                 }
+                using var cmd2 = new System.Data.SQLite.SQLiteCommand("CREATE TABLE IF NOT EXISTS Statistic (Id INTEGER PRIMARY KEY ASC, DateRecord REAL, BytesReceived INT, BytesSent INT)", sqlite);
+                cmd2.ExecuteNonQuery();
 
-                var cmd = new System.Data.SQLite.SQLiteCommand(
+                using var cmd = new System.Data.SQLite.SQLiteCommand(
                     "INSERT INTO Statistic (DateRecord, BytesReceived, BytesSent) VALUES (@dateRecord, @bytesReceived, @bytesSent)",
                     sqlite);
                 // Ticks are written to a REAL column, so the values come back as floating point.
