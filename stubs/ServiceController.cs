@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -11,7 +12,7 @@ namespace System.ServiceProcess
     /// mono-service and a lock file; the service is Running while the lock file names a live
     /// process that handles SIGTERM; Stop sends that process SIGTERM.
     /// </summary>
-    public class ServiceController
+    public class ServiceController : Component
     {
         private static readonly string _Folder = Path.GetDirectoryName(typeof(ServiceController).Assembly.Location);
 

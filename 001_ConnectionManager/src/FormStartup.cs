@@ -92,10 +92,13 @@ namespace ConnectionManager
         {
             try
             {
-                new Process
+                using (Process process = new Process
                 {
                     StartInfo = new ProcessStartInfo(url)
-                }.Start();
+                })
+                {
+                    process.Start();
+                }
             }
             catch
             {

@@ -1,5 +1,6 @@
 using CMLicense;
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
@@ -26,14 +27,20 @@ namespace ConnectionManager
         static void Main(string[] args)
         {
             // Relaunches the same executable with the runas verb, which asks for elevation. This
-            // copy then exits.
+            // copy then exits, also when the user declines the prompt.
             if (!IsAdministrator())
             {
                 Process process = Process.GetCurrentProcess();
-                Process.Start(new ProcessStartInfo(process.MainModule.FileName)
+                try
                 {
-                    Verb = "runas"
-                });
+                    Process.Start(new ProcessStartInfo(process.MainModule.FileName)
+                    {
+                        Verb = "runas"
+                    });
+                }
+                catch (Win32Exception)
+                {
+                }
                 return;
             }
             CMLicense.LicenseUtils.RegistryPath = Program.RegistryPath;

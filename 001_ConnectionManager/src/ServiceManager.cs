@@ -23,7 +23,10 @@ namespace ConnectionManager
             {
                 throw new InvalidOperationException(string.Format("Service with specified name [{0}] doesn't exists.", serviceName));
             }
-            return new ServiceController(serviceName).Status;
+            using (ServiceController sc = new ServiceController(serviceName))
+            {
+                return sc.Status;
+            }
         }
 
         /// <summary>
@@ -69,7 +72,7 @@ namespace ConnectionManager
             {
                 throw new InvalidOperationException(string.Format("Service with specified name [{0}] doesn't exists.", serviceName));
             }
-            ServiceController sc = new ServiceController(serviceName);
+            using ServiceController sc = new ServiceController(serviceName);
             if (sc.Status != ServiceControllerStatus.Running && sc.Status != ServiceControllerStatus.StartPending)
             {
                 TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMs);
@@ -88,7 +91,7 @@ namespace ConnectionManager
             {
                 throw new InvalidOperationException(string.Format("Service with specified name [{0}] doesn't exists.", serviceName));
             }
-            ServiceController sc = new ServiceController(serviceName);
+            using ServiceController sc = new ServiceController(serviceName);
             if (sc.Status != ServiceControllerStatus.Stopped && sc.Status != ServiceControllerStatus.StopPending)
             {
                 TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMs);
@@ -107,7 +110,7 @@ namespace ConnectionManager
             {
                 throw new InvalidOperationException(string.Format("Service with specified name [{0}] doesn't exists.", serviceName));
             }
-            ServiceController sc = new ServiceController(serviceName);
+            using ServiceController sc = new ServiceController(serviceName);
             if (sc.Status != ServiceControllerStatus.Stopped && sc.Status != ServiceControllerStatus.StopPending)
             {
                 TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMs);
