@@ -135,7 +135,6 @@ namespace ConnectionManagerCore
             try
             {
                 bool tableCreated = false;
-                // The table is also created in a file that exists without it.
                 if (false == System.IO.File.Exists(dbFile))
                 {
                     _ConnManager.PostLogMessage("Service: Create Statistic Database", true);
@@ -155,6 +154,7 @@ namespace ConnectionManagerCore
                 {
                     _ConnManager.PostLogMessage("Service: Create Statistic Table", true);
                 }
+                // The table is also created in a file that exists without it.
                 using var cmd2 = new System.Data.SQLite.SQLiteCommand("CREATE TABLE IF NOT EXISTS Statistic (Id INTEGER PRIMARY KEY ASC, DateRecord REAL, BytesReceived INT, BytesSent INT)", sqlite);
                 cmd2.ExecuteNonQuery();
 
