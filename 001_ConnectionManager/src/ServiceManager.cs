@@ -23,10 +23,8 @@ namespace ConnectionManager
             {
                 throw new InvalidOperationException(string.Format("Service with specified name [{0}] doesn't exists.", serviceName));
             }
-            using (ServiceController sc = new ServiceController(serviceName))
-            {
-                return sc.Status;
-            }
+            using ServiceController sc = new ServiceController(serviceName);
+            return sc.Status;
         }
 
         /// <summary>
