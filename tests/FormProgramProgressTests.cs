@@ -33,6 +33,9 @@ namespace ConnectionManagerTests
         /// </summary>
         static string Run(FormProgramProgress form, bool cancel = false)
         {
+            // Mono runs Load while it makes the window, before the form knows its thread, so the
+            // loader's first callback would not be marshalled; the window is made first.
+            IntPtr handle = form.Handle;
             form.Show();
             Button button = TestUtil.Find<Button>(form, "_btnCancel");
             if (cancel)

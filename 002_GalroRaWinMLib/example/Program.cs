@@ -18,6 +18,9 @@ namespace GalroRa.WinMLib.Example {
             form.SerialPort = int.Parse(args[0]);
             form.TargetHexFile = args[1];
             form.loaderType = (LoaderType)Enum.Parse(typeof(LoaderType), args[2]);
+            // Mono runs Load while it makes the window, before the form knows its thread, so the
+            // loader's first callback would not be marshalled; the window is made first.
+            IntPtr handle = form.Handle;
             Application.Run(form);
             Console.WriteLine(form.Success ? "Download succeeded." : "Download failed.");
             return form.Success ? 0 : 1;
