@@ -124,7 +124,7 @@ namespace ConnectionManager
         /// timeout is checked after each sleep, so with 1000 ms the state is read at 0, 250, 500
         /// and 750 ms, and TimeoutException is thrown at about 1000 ms.
         /// </summary>
-        public static async Task WaitForServiceStateAsync(this ServiceController sc, ServiceControllerStatus desiredStatus, TimeSpan timeoutMs)
+        public static async Task WaitForServiceStateAsync(this ServiceController sc, ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
             DateTime start = DateTime.Now;
             while (true)
@@ -135,7 +135,7 @@ namespace ConnectionManager
                     break;
                 }
                 await Task.Delay(250);
-                if (DateTime.Now - start >= timeoutMs)
+                if (DateTime.Now - start >= timeout)
                 {
                     throw new System.TimeoutException();
                 }

@@ -138,54 +138,54 @@ namespace ConnectionManagerCore
                     if (line.Length > 0)
                     {
                         // Everything after the first '=' is the value, so a value may hold '='.
-                        var obj = line.Split(new[] { '=' }, 2);
+                        var pair = line.Split(new[] { '=' }, 2);
                         // Keys are matched exactly and case-sensitively against the names Save
                         // writes; unknown keys are ignored, and keys absent from the file keep
                         // their current values.
-                        switch (obj[0])
+                        switch (pair[0])
                         {
                             case "AdapterFeature":
-                                NetworkAdapter = obj[1];
+                                NetworkAdapter = pair[1];
                                 break;
                             case "PortAlias":
-                                PortAlias = obj[1];
+                                PortAlias = pair[1];
                                 break;
                             case "BaudRate":
                                 // A malformed value makes Parse throw partway through, so fields
                                 // read from earlier lines stay assigned.
-                                Baudrate = int.Parse(obj[1]);
+                                Baudrate = int.Parse(pair[1]);
                                 break;
                             case "DataBits":
-                                DataBits = int.Parse(obj[1]);
+                                DataBits = int.Parse(pair[1]);
                                 break;
                             case "StopBits":
                                 // Save writes enum names such as "One" or "None", which Enum.Parse
                                 // reads back.
-                                StopBits = (StopBits)Enum.Parse(typeof(StopBits), obj[1]);
+                                StopBits = (StopBits)Enum.Parse(typeof(StopBits), pair[1]);
                                 break;
                             case "Parity":
-                                Parity = (Parity)Enum.Parse(typeof(Parity), obj[1]);
+                                Parity = (Parity)Enum.Parse(typeof(Parity), pair[1]);
                                 break;
                             case "APN":
-                                APN = obj[1];
+                                APN = pair[1];
                                 break;
                             case "UserName":
-                                UserName = obj[1];
+                                UserName = pair[1];
                                 break;
                             case "Password":
-                                Password = obj[1];
+                                Password = pair[1];
                                 break;
                             case "AutoConnect":
-                                AutoConnect = bool.Parse(obj[1]);
+                                AutoConnect = bool.Parse(pair[1]);
                                 break;
                             case "AutoUpdate":
-                                AutoUpdate = bool.Parse(obj[1]);
+                                AutoUpdate = bool.Parse(pair[1]);
                                 break;
                             case "UseAutoApn":
-                                UseAutoApn = bool.Parse(obj[1]); 
+                                UseAutoApn = bool.Parse(pair[1]); 
                                 break;
                             case "UseStaticIP":
-                                UseStaticIP = bool.Parse(obj[1]);
+                                UseStaticIP = bool.Parse(pair[1]);
                                 break;
                             default:
                                 break;

@@ -155,8 +155,8 @@ namespace ConnectionManagerCore
                     _ConnManager.PostLogMessage("Service: Create Statistic Table", true);
                 }
                 // The table is also created in a file that exists without it.
-                using var cmd2 = new System.Data.SQLite.SQLiteCommand("CREATE TABLE IF NOT EXISTS Statistic (Id INTEGER PRIMARY KEY ASC, DateRecord REAL, BytesReceived INT, BytesSent INT)", sqlite);
-                cmd2.ExecuteNonQuery();
+                using var createTable = new System.Data.SQLite.SQLiteCommand("CREATE TABLE IF NOT EXISTS Statistic (Id INTEGER PRIMARY KEY ASC, DateRecord REAL, BytesReceived INT, BytesSent INT)", sqlite);
+                createTable.ExecuteNonQuery();
 
                 using var cmd = new System.Data.SQLite.SQLiteCommand(
                     "INSERT INTO Statistic (DateRecord, BytesReceived, BytesSent) VALUES (@dateRecord, @bytesReceived, @bytesSent)",
