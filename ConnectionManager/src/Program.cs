@@ -73,8 +73,7 @@ namespace ConnectionManager
 
         private static bool IsAdministrator()
         {
-            WindowsPrincipal value = new WindowsPrincipal(WindowsIdentity.GetCurrent());
-            return value.IsInRole(WindowsBuiltInRole.Administrator);
+            return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
         }
 
         /// <summary>

@@ -124,8 +124,7 @@ namespace ConnectionManagerCore.ServiceState
                 if (_CsqRaw < 0 || _CsqRaw > 31)
                     return CsqNotRead;
 
-                double result = -111 + (_CsqRaw - 1) * 2;
-                return result;
+                return -111 + (_CsqRaw - 1) * 2;
             }
         }
         /// <summary>
@@ -245,9 +244,7 @@ namespace ConnectionManagerCore.ServiceState
                 if (_ServiceStartTime == DateTime.MinValue)
                     return new TimeSpan(0);
 
-                TimeSpan ts = DateTime.Now - _ServiceStartTime;
-
-                return ts;
+                return DateTime.Now - _ServiceStartTime;
             }
         }
         public string IMEI
@@ -359,8 +356,7 @@ namespace ConnectionManagerCore.ServiceState
         }
         public ServiceStateInfo Clone()
         {
-            ServiceStateInfo ss = new ServiceStateInfo(this);
-            return ss;
+            return new ServiceStateInfo(this);
         }
 
         /// <summary>
