@@ -242,7 +242,7 @@ namespace ConnectionManagerCore.ServiceState
             get
             {
                 if (_ServiceStartTime == DateTime.MinValue)
-                    return new TimeSpan(0);
+                    return TimeSpan.Zero;
 
                 return DateTime.Now - _ServiceStartTime;
             }
